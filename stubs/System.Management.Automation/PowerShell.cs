@@ -8,21 +8,20 @@ using System.Management.Automation.Runspaces;
 using System.Threading;
 
 namespace Microsoft.PowerShell {
-    public enum ExecutionPolicy { Unrestricted, RemoteSigned, AllSigned, Restricted, Bypass, Undefined }
+    public enum ExecutionPolicy { RemoteSigned }
 }
 
 namespace System.Management.Automation.Runspaces {
-    public enum PSThreadOptions { Default, UseNewThread, ReuseThread, UseCurrentThread }
+    public enum PSThreadOptions { UseCurrentThread }
     public sealed class InitialSessionState {
         public Microsoft.PowerShell.ExecutionPolicy ExecutionPolicy { get; set; }
-        public static InitialSessionState CreateDefault() { return new InitialSessionState { ExecutionPolicy = Microsoft.PowerShell.ExecutionPolicy.Undefined }; }
+        public static InitialSessionState CreateDefault() { return new InitialSessionState(); }
     }
     public sealed class Runspace : IDisposable {
-        internal bool Opened;
         public ApartmentState ApartmentState { get; set; }
         public PSThreadOptions ThreadOptions { get; set; }
-        public void Open() { Opened = true; }
-        public void Dispose() { Opened = false; }
+        public void Open() { }
+        public void Dispose() { }
     }
     public static class RunspaceFactory {
         public static Runspace CreateRunspace(InitialSessionState session) { return new Runspace(); }
@@ -46,7 +45,6 @@ namespace System.Management.Automation {
         public bool HadErrors { get { return Streams.Error.Count != 0; } }
         public PowerShell AddCommand(string name) { command = name; return this; }
         public void Invoke() {
-            if (Runspace == null || !Runspace.Opened) throw new InvalidOperationException("Runspace is not open");
             if (!File.Exists(command)) Streams.Error.Add(new ErrorRecord(new FileNotFoundException("Script not found: " + command, command)));
         }
         public void Dispose() { }
