@@ -71,9 +71,7 @@ namespace Elmerex {
             byte[] payload = Base64(Text(envelope, "payload"), 16384);
             byte[] signature = Base64(Text(envelope, "signature"), trust.Modulus.Length);
             if (signature.Length != trust.Modulus.Length) throw new InvalidDataException("Invalid signature size");
-            CspParameters cspParameters = new CspParameters(24);
-            cspParameters.Flags = CspProviderFlags.CreateEphemeralKey;
-            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(cspParameters)) {
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(new CspParameters(24) { Flags = CspProviderFlags.CreateEphemeralKey })) {
                 rsa.PersistKeyInCsp = false;
                 rsa.ImportParameters(new RSAParameters { Modulus = trust.Modulus, Exponent = trust.Exponent });
                 if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new InvalidDataException("Release signature mismatch");
